@@ -1,0 +1,18 @@
+using System.Buffers.Binary;
+using MiroRix.Core.IpcSecurity;
+using MiroRix.Core.Media;
+
+namespace MiroRix.Core.RemoteSessions;
+
+/// <summary>
+/// Down and failure outcomes are separate states: Rejected, Disconnected and Failed.
+/// </summary>
+public enum MockRemoteSessionState
+{
+    Pending,
+    Connecting,
+    Connected,
+    Rejected,
+    Disconnected,
+    Failed
+}
