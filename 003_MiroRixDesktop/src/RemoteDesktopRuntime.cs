@@ -298,7 +298,7 @@ internal static class RemoteDesktopRuntime
         var adaptation = new AdaptiveBitrateController();
         var sceneDetector = new SceneChangeDetector();
         var sceneKeyFrames = new SceneKeyFrameController();
-        var sceneActivity = SceneActivity.Idle;
+        var sceneActivity = SceneActivity.Unknown;
         var sceneChangePercent = 0.0;
         DirtyRegion? dirtyRegion = null;
         var lastAdaptation = DateTimeOffset.UtcNow;
@@ -349,7 +349,7 @@ internal static class RemoteDesktopRuntime
                         }
                         // Typing or movement adjusts bitrate right away, without waiting for the
                         // once-per-second step. It passes zero encode time and no stale flag.
-                        if (sceneActivity is SceneActivity.Typing or SceneActivity.Moving)
+                        if (sceneActivity is SceneActivity.Moderate or SceneActivity.High)
                             encodingProfile = encodingProfile with
                             {
                                 BitrateKbps = adaptation.Observe(0, false, false,

@@ -1,13 +1,5 @@
 namespace MiroRix.Core.Media;
 
-public enum SceneActivity
-{
-    Unknown,
-    Static,
-    Low,
-    High
-}
-
 public sealed record DirtyRegion(int X, int Y, int Width, int Height);
 
 public sealed record SceneChangeSample(
@@ -89,11 +81,11 @@ public sealed class SceneChangeDetector
                 minRow * frame.Height / Rows,
                 Math.Max(1, (maxColumn + 1) * frame.Width / Columns - minColumn * frame.Width / Columns),
                 Math.Max(1, (maxRow + 1) * frame.Height / Rows - minRow * frame.Height / Rows));
-        // One changed cell of 2304 is about 0.043 percent, so at least 4 cells are needed for Low.
+        // One changed cell of 2304 is about 0.043 percent, so at least 4 cells are needed for Moderate.
         var activity = percent switch
         {
             >= 18 => SceneActivity.High,
-            >= 0.15 => SceneActivity.Low,
+            >= 0.15 => SceneActivity.Moderate,
             _ => SceneActivity.Static
         };
         return new SceneChangeSample(activity, percent, region);

@@ -1,14 +1,6 @@
 namespace MiroRix.Core.RemoteInput;
 
 /// <summary>
-/// ReleaseAll carries no fields; the sink decides what it releases.
-/// </summary>
-public enum RemoteInputEventType { PointerMove, PointerButton, Wheel, Key, ReleaseAll }
-public enum RemoteButton { Left, Right }
-public enum RemoteButtonAction { Down, Up }
-public enum RemoteKeyAction { Down, Up }
-
-/// <summary>
 /// A validated remote-control event. Only semantic controls allowed by the Web protocol are represented;
 /// raw UI Automation patterns, clipboard access and arbitrary operating-system commands are not expressible.
 /// </summary>

@@ -1,5 +1,5 @@
 using System.Buffers.Binary;
-using MiroRix.Core.IpcSecurity;
+using MiroRix.Core.Ipc;
 using MiroRix.Core.Media;
 
 namespace MiroRix.Core.RemoteSessions;
