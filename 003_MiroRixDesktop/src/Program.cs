@@ -111,7 +111,7 @@ internal static class Program
         if (args.Length == 1 && string.Equals(args[0], "--capture-self-test", StringComparison.Ordinal))
         {
             using var captureTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(8));
-            await using IDesktopCaptureFrameSource source = new GdiDesktopCaptureFrameSource();
+            await using IScreenFrameSource source = new GdiDesktopCaptureFrameSource();
             int frames = 0;
             // Capture stops after eight seconds. If fewer than three frames arrive, the
             // cancellation surfaces as an exception rather than the check below.
