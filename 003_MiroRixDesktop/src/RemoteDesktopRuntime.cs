@@ -8,6 +8,13 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Net;
 using System.Net.NetworkInformation;
+using System.Collections.Concurrent;
+using System.Security.Principal;
+using System.Text.Json;
+using MiroRix.Core.Connectivity;
+using MiroRix.Core.RemoteInput;
+using MiroRix.Core.RemoteSessions;
+using MiroRix.Infrastructure.RemoteInput;
 
 namespace MiroRix.Desktop;
 
@@ -19,6 +26,15 @@ internal static class RemoteDesktopRuntime
     private static readonly StreamProfile CpuConstrainedVideoProfile = new(Width: 1152,
         Height: 720, FramesPerSecond: 20, BitrateKbps: 1600);
     private static readonly TimeSpan SessionPollInterval = TimeSpan.FromMilliseconds(1100);
+    private const string PipeName = "Taltavel.Session.v1";
+    /// <summary>
+    /// How long a disconnected or failed peer may try to recover before the session ends.
+    /// </summary>
+    private static readonly TimeSpan PeerGrace = TimeSpan.FromSeconds(10);
+    private static readonly JsonSerializerOptions WireJson = new(JsonSerializerDefaults.Web)
+    {
+        PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower
+    };
 
     private sealed class StreamMetrics
     {
@@ -207,6 +223,227 @@ internal static class RemoteDesktopRuntime
 
     private sealed record ResourceSnapshot(double AgentCpuPercent, double SystemCpuPercent,
         int AgentMemoryMb, uint SystemMemoryPercent, int NetworkSendKbps, int NetworkReceiveKbps);
+
+    /// <summary>
+    /// Polls the agent service for pending sessions and runs each one it accepts. Failures
+    /// propagate: the caller reconnects after a pause.
+    /// </summary>
+    public static async Task RunAsync(bool development, CancellationToken token)
+    {
+        var owner = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
+        await using var pipe = await SessionPipe.ConnectAsync(PipeName, owner, token);
+        while (true)
+        {
+            var pending = await Call(pipe, new SessionRpcRequest("sessions.pending", null, null), token);
+            var sessions = pending["sessions"]?.Deserialize<PendingRemoteSession[]>(WireJson) ?? [];
+            foreach (var session in sessions.Where(item => item.Status == "PENDING"))
+            {
+                await HandleSessionAsync(pipe, session, development, token);
+            }
+            await Task.Delay(SessionPollInterval, token);
+        }
+    }
+
+    private static async Task HandleSessionAsync(NamedPipeClientStream pipe, PendingRemoteSession session,
+        bool development, CancellationToken token)
+    {
+        // ATTENDED and VIEW_ONLY ask the local user and show the window; MANAGED_LAB asks nobody
+        // and shows the tray icon. Only VIEW_ONLY takes no input.
+        (bool Ask, bool Control, bool Unattended)? policy = session.PolicyMode switch
+        {
+            "ATTENDED" => (true, true, false),
+            "VIEW_ONLY" => (true, false, false),
+            "MANAGED_LAB" => (false, true, true),
+            _ => null
+        };
+        if (policy is not { } mode || (mode.Ask && !await ConfirmAsync(session.Operator, token)))
+        {
+            await Call(pipe, new SessionRpcRequest("session.reject", session.SessionId, null), token);
+            return;
+        }
+        var accepted = await Call(pipe, new SessionRpcRequest("session.accept", session.SessionId, null), token);
+        var iceServers = ParseIce(accepted["ice_servers"] as JsonArray ?? []);
+        var cameraDeviceId = accepted["camera_device_id"]?.GetValue<string>();
+        await RunSessionAsync(pipe, session.SessionId, mode.Control, mode.Unattended, iceServers,
+            cameraDeviceId, development, token);
+    }
+
+    private static async Task RunSessionAsync(NamedPipeClientStream pipe, Guid id, bool control,
+        bool unattended, string[] iceServers, string? cameraDeviceId, bool development, CancellationToken token)
+    {
+        // The one stop for the session: the indicator, the operator, the service's state, a failed
+        // peer and the caller's token all end here, and the first reason wins.
+        using var stop = CancellationTokenSource.CreateLinkedTokenSource(token);
+        string? reason = null;
+        void Stop(string why)
+        {
+            Interlocked.CompareExchange(ref reason, why, null);
+            try { stop.Cancel(); } catch (ObjectDisposedException) { }
+        }
+
+        EndpointIndicator indicator;
+        try
+        {
+            indicator = new EndpointIndicator(id, control, () => Stop("local_user"), unattended);
+        }
+        catch (Exception exception)
+        {
+            Console.Error.WriteLine($"Indikator sesi tidak dapat ditampilkan ({exception.GetType().Name}).");
+            await Call(pipe, SessionEnd(id, "indicator_unavailable"), CancellationToken.None);
+            return;
+        }
+
+        var metrics = new StreamMetrics();
+        var sampler = new ResourceSampler();
+        var resolution = new CpuResolutionController(VideoProfile, CpuConstrainedVideoProfile);
+        using var captureBoost = new CaptureBoostSignal();
+        var iceRestarts = new IceRestartCoordinator();
+        // Native callbacks only queue their envelopes; the session loop owns the one pipe.
+        var outbox = new ConcurrentQueue<JsonObject>();
+        var lastInputAt = long.MinValue / 2;
+        var streams = new List<Task>();
+        bool Interactive() => Environment.TickCount64 - Volatile.Read(ref lastInputAt) < 1000;
+
+        async Task RunStreamAsync(Func<Task> stream, Action<Exception> failed)
+        {
+            try { await stream(); }
+            catch (OperationCanceledException) when (stop.IsCancellationRequested) { }
+            catch (Exception exception) { failed(exception); }
+        }
+
+        var nativeDirectory = Path.Combine(AppContext.BaseDirectory, "native");
+        MediaFoundationH264Encoder? encoder = null;
+        MediaFoundationH264Encoder? cameraEncoder = null;
+        RemoteInputSession? inputSession = null;
+        LibDataChannelVideoPeer? peer = null;
+        try
+        {
+            encoder = new MediaFoundationH264Encoder(nativeDirectory);
+            cameraEncoder = cameraDeviceId is null ? null : new MediaFoundationH264Encoder(nativeDirectory);
+            inputSession = control
+                ? new RemoteInputSession(id, new SendInputRemoteInputSink(), requireAuthorization: true)
+                : null;
+            // Production sends through TURN relays only; development lets direct paths through.
+            peer = new LibDataChannelVideoPeer(nativeDirectory, iceServers, sendVideoTrack: true,
+                relayOnly: !development, inputSession, sendAudioTrack: true, sendCameraTrack: cameraEncoder is not null);
+            peer.LocalDescription += description => outbox.Enqueue(Envelope(id, description.Type,
+                new JsonObject { ["sdp"] = description.Sdp, ["type"] = description.Type }));
+            peer.LocalCandidate += candidate => outbox.Enqueue(Envelope(id, "candidate",
+                new JsonObject { ["candidate"] = candidate.Candidate, ["mid"] = candidate.Mid }));
+            peer.KeyFrameRequested += encoder.RequestKeyFrame;
+            peer.CameraKeyFrameRequested += () => cameraEncoder?.RequestKeyFrame();
+            peer.InputAccepted += () =>
+            {
+                captureBoost.Request();
+                metrics.RecordCaptureBoost();
+                Volatile.Write(ref lastInputAt, Environment.TickCount64);
+            };
+            await peer.StartAsync(stop.Token);
+            var wasAuthorized = false;
+            var lastConnectedAt = Stopwatch.GetTimestamp();
+            while (!stop.IsCancellationRequested)
+            {
+                await Task.Delay(SessionPollInterval, stop.Token);
+                while (outbox.TryDequeue(out var envelope))
+                    await Call(pipe, new SessionRpcRequest("signal.send", id, envelope), stop.Token);
+
+                var received = await Call(pipe, new SessionRpcRequest("signal.receive", id, null), stop.Token);
+                foreach (var message in received["messages"] as JsonArray ?? [])
+                {
+                    var payload = message?["payload"];
+                    switch (message?["type"]?.GetValue<string>())
+                    {
+                        case "answer" or "offer":
+                            await peer.SetRemoteDescriptionAsync(new WebRtcSessionDescription(
+                                payload!["sdp"]!.GetValue<string>(), payload["type"]!.GetValue<string>()), stop.Token);
+                            break;
+                        case "candidate":
+                            await peer.AddRemoteCandidateAsync(new WebRtcIceCandidate(
+                                payload!["candidate"]!.GetValue<string>(), payload["mid"]!.GetValue<string>()), stop.Token);
+                            break;
+                        case "ice_restart" when Guid.TryParse(payload?["restart_id"]?.GetValue<string>(), out var restartId)
+                                                && iceRestarts.TryBegin(restartId):
+                            metrics.RecordReconnect();
+                            await peer.StartAsync(stop.Token);
+                            break;
+                        case "end":
+                            Stop("operator_ended");
+                            break;
+                    }
+                }
+                if (stop.IsCancellationRequested) break;
+
+                var requested = Stopwatch.GetTimestamp();
+                var state = (await Call(pipe, new SessionRpcRequest("session.state", id, null), stop.Token))
+                    .Deserialize<AgentSessionState>(WireJson)!;
+                var roundTrip = Stopwatch.GetElapsedTime(requested);
+                if (state.Status != "ACTIVE") Stop("session_" + state.Status.ToLowerInvariant());
+                else if (wasAuthorized && !state.Authorized) Stop("authorization_withdrawn");
+                else if (AuthorizationLease.Remaining(state.LeaseSeconds, roundTrip) == TimeSpan.Zero) Stop("lease_expired");
+                if (stop.IsCancellationRequested) break;
+                if (state.Authorized) inputSession?.Authorize();
+                wasAuthorized = state.Authorized;
+
+                if (peer.State == "CONNECTED")
+                {
+                    lastConnectedAt = Stopwatch.GetTimestamp();
+                    // Media starts once the peer is connected, so nothing is sent on closed tracks.
+                    if (streams.Count == 0)
+                    {
+                        streams.Add(RunStreamAsync(() => StreamAsync(peer, encoder, metrics, captureBoost,
+                            () => resolution.Current, Interactive, stop.Token), exception =>
+                        {
+                            Console.Error.WriteLine($"Screen stream failed ({exception.GetType().Name}): {exception.Message}");
+                            Stop("stream_failed");
+                        }));
+                        streams.Add(StreamAudioAsync(peer, stop.Token));
+                        if (cameraDeviceId is not null)
+                            streams.Add(RunStreamAsync(() => StreamCameraAsync(peer, cameraEncoder!, cameraDeviceId, stop.Token),
+                                LogCameraFailure));
+                    }
+                }
+                if (PeerRecoveryPolicy.ShouldStop(peer.State, Stopwatch.GetElapsedTime(lastConnectedAt), PeerGrace))
+                {
+                    Stop("peer_" + peer.State.ToLowerInvariant());
+                    break;
+                }
+
+                var resources = sampler.Snapshot();
+                resolution.Observe(resources.AgentCpuPercent, resources.SystemCpuPercent);
+                await Call(pipe, new SessionRpcRequest("signal.send", id, Envelope(id, "telemetry", new JsonObject
+                {
+                    ["stream"] = JsonSerializer.SerializeToNode(metrics.Snapshot(), WireJson),
+                    ["resources"] = JsonSerializer.SerializeToNode(resources, WireJson),
+                    ["connection_type"] = peer.ConnectionType,
+                    ["state"] = peer.State
+                })), stop.Token);
+            }
+        }
+        catch (OperationCanceledException) when (stop.IsCancellationRequested) { }
+        catch (Exception exception) when (exception is not OperationCanceledException)
+        {
+            Console.Error.WriteLine($"Sesi remote berhenti karena kesalahan ({exception.GetType().Name}): {exception.Message}");
+            Stop("agent_error");
+        }
+        finally
+        {
+            Stop("agent_stopped");
+            await Task.WhenAll(streams);
+            if (peer is not null)
+            {
+                await peer.CloseAsync(CancellationToken.None);
+                await peer.DisposeAsync();
+            }
+            inputSession?.End();
+            if (encoder is not null) await encoder.DisposeAsync();
+            if (cameraEncoder is not null) await cameraEncoder.DisposeAsync();
+            indicator.Dispose();
+        }
+        await Call(pipe, SessionEnd(id, reason ?? "agent_stopped"), CancellationToken.None);
+    }
+
+    private static SessionRpcRequest SessionEnd(Guid id, string reason) =>
+        new("session.end", id, new JsonObject { ["reason"] = reason });
 
     /// <summary>
     /// Any reply status outside 200–299 becomes an HttpRequestException that carries the broker's
