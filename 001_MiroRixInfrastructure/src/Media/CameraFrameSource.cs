@@ -26,6 +26,37 @@ public sealed class CameraFrameSource : IScreenFrameSource
         [EnumeratorCancellation] CancellationToken cancellationToken)
     {
         if (_capture is not null) throw new InvalidOperationException("Camera capture is already active.");
+        // Only the latest frame is kept; a frame that is pushed out releases its surface.
+        var frames = Channel.CreateBounded<MediaFrameReference>(
+            new BoundedChannelOptions(1) { FullMode = BoundedChannelFullMode.DropOldest }, dropped => dropped.Dispose());
+        try
+        {
+            await StartAsync(profile, frames.Writer, cancellationToken).ConfigureAwait(false);
+        }
+        catch (Exception exception) when (exception is not OperationCanceledException and not InvalidOperationException)
+        {
+            // Without the Windows camera stack (or its permission) WinRT fails with COM errors
+            // that name no cause; the caller gets one clear failure instead.
+            throw new InvalidOperationException("The camera could not be opened.", exception);
+        }
+
+        var sequence = 0L;
+        await foreach (var reference in frames.Reader.ReadAllAsync(cancellationToken).ConfigureAwait(false))
+        {
+            var surface = reference.VideoMediaFrame?.Direct3DSurface;
+            if (surface is null)
+            {
+                reference.Dispose();
+                continue;
+            }
+            var description = surface.Description;
+            yield return new CapturedFrame(++sequence, description.Width, description.Height, DateTimeOffset.UtcNow,
+                new WindowsCapturedSurface(surface, reference, reference.SystemRelativeTime ?? TimeSpan.Zero));
+        }
+    }
+
+    private async Task StartAsync(StreamProfile profile, ChannelWriter<MediaFrameReference> frames, CancellationToken cancellationToken)
+    {
         var deviceId = _deviceId;
         if (deviceId is null)
         {
@@ -50,33 +81,16 @@ public sealed class CameraFrameSource : IScreenFrameSource
             .FirstOrDefault();
         if (format is not null) await source.SetFormatAsync(format).AsTask(cancellationToken).ConfigureAwait(false);
 
-        // Only the latest frame is kept; a frame that is pushed out releases its surface.
-        var frames = Channel.CreateBounded<MediaFrameReference>(
-            new BoundedChannelOptions(1) { FullMode = BoundedChannelFullMode.DropOldest }, dropped => dropped.Dispose());
         var reader = _reader = await capture.CreateFrameReaderAsync(source).AsTask(cancellationToken).ConfigureAwait(false);
         reader.AcquisitionMode = MediaFrameReaderAcquisitionMode.Realtime;
         reader.FrameArrived += (sender, _) =>
         {
             var reference = sender.TryAcquireLatestFrame();
-            if (reference is not null && !frames.Writer.TryWrite(reference)) reference.Dispose();
+            if (reference is not null && !frames.TryWrite(reference)) reference.Dispose();
         };
         var status = await reader.StartAsync().AsTask(cancellationToken).ConfigureAwait(false);
         if (status != MediaFrameReaderStartStatus.Success)
             throw new InvalidOperationException($"Camera reader did not start: {status}.");
-
-        var sequence = 0L;
-        await foreach (var reference in frames.Reader.ReadAllAsync(cancellationToken).ConfigureAwait(false))
-        {
-            var surface = reference.VideoMediaFrame?.Direct3DSurface;
-            if (surface is null)
-            {
-                reference.Dispose();
-                continue;
-            }
-            var description = surface.Description;
-            yield return new CapturedFrame(++sequence, description.Width, description.Height, DateTimeOffset.UtcNow,
-                new WindowsCapturedSurface(surface, reference, reference.SystemRelativeTime ?? TimeSpan.Zero));
-        }
     }
 
     public async ValueTask DisposeAsync()
