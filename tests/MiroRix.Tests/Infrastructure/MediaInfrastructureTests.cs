@@ -101,5 +101,6 @@ public sealed class MediaInfrastructureTests
         Assert.Equal("NATIVE_WEBRTC_PLATFORM_UNSUPPORTED", NativeWebRtcAbiProbe.Probe(AppContext.BaseDirectory).Code);
         Assert.Equal(new H264EncoderDiscoveryResult(false, 0, "MEDIA_FOUNDATION_PLATFORM_UNSUPPORTED"),
             MediaFoundationH264EncoderDiscovery.Probe());
+        Assert.Equal(new MediaProbeResult(false, false, false, false, "NOT_WINDOWS"), new WindowsMediaCapabilityProbe().Probe());
     }
 }

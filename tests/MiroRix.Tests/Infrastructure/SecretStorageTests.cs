@@ -20,6 +20,16 @@ public sealed class SecretStorageTests
     }
 
     [Fact]
+    public async Task HandoffPassesAWellFormedTokenOnToDpapi()
+    {
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "bootstrap.token");
+        // Off Windows the token passes the form check and stops only where DPAPI is needed.
+        await Assert.ThrowsAsync<PlatformNotSupportedException>(() =>
+            BootstrapTokenHandoff.WriteAsync(path, "taltavel_enroll_Ab-9_x".ToCharArray()));
+        Assert.False(File.Exists(path));
+    }
+
+    [Fact]
     public async Task ProtectedStoreChecksNamesAndDeletesWithoutDpapi()
     {
         var directory = Directory.CreateTempSubdirectory();
