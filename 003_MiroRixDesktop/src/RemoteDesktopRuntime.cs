@@ -439,7 +439,8 @@ internal static class RemoteDesktopRuntime
             if (cameraEncoder is not null) await cameraEncoder.DisposeAsync();
             indicator.Dispose();
         }
-        await Call(pipe, SessionEnd(id, reason ?? "agent_stopped"), CancellationToken.None);
+        // The finally block always records a reason, so one is set by now.
+        await Call(pipe, SessionEnd(id, reason!), CancellationToken.None);
     }
 
     private static SessionRpcRequest SessionEnd(Guid id, string reason) =>
