@@ -65,6 +65,8 @@ public sealed class LatestFrameBuffer : IDisposable
                     // Returning the space permit only after taking the frame keeps at most one
                     // frame pending.
                     _spaceAvailable.Release();
+                    // Completion that arrived while the frame waited is signalled for the next read.
+                    if (_completed) _available.Release();
                     return frame;
                 }
 
@@ -91,7 +93,7 @@ public sealed class LatestFrameBuffer : IDisposable
             _completed = true;
             _completionError = error;
             // Wakes a waiting reader only when no frame signal is outstanding, since the semaphore
-            // cannot exceed one.
+            // cannot exceed one; a pending frame's reader passes the signal on after taking it.
             if (_pending is null && _available.CurrentCount == 0) _available.Release();
         }
     }

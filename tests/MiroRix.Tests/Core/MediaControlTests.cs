@@ -104,8 +104,11 @@ public sealed class MediaControlTests
         Assert.IsType<IOException>(failure.InnerException);
 
         using var clean = new LatestFrameBuffer();
+        var pending = Frame(3);
+        Assert.True(await clean.PublishAsync(pending, CancellationToken.None));
         clean.Complete();
-        Assert.Null(await clean.ReadAsync(CancellationToken.None));
+        Assert.Same(pending, await clean.ReadAsync(CancellationToken.None));
+        Assert.Null(await clean.ReadAsync(CancellationToken.None).AsTask().WaitAsync(TimeSpan.FromSeconds(5)));
     }
 
     [Fact]
