@@ -517,14 +517,10 @@ public sealed class LibDataChannelVideoPeer : IWebRtcSignalingPeer, IWebRtcVideo
     {
         // Both CRLF and bare LF line endings are accepted.
         var lines = sdp.Split(SdpLineSeparators, StringSplitOptions.RemoveEmptyEntries);
-        // The first a=mid line in the whole SDP is used, whatever media section it belongs to;
-        // with none, "video" is used.
-        var mid = lines.FirstOrDefault(line => line.StartsWith("a=mid:", StringComparison.OrdinalIgnoreCase))?[6..]
-            ?? "video";
-        var h264Lines = lines.Where(line =>
-            line.StartsWith("a=rtpmap:", StringComparison.OrdinalIgnoreCase)
-            && line.Contains(" H264/90000", StringComparison.OrdinalIgnoreCase));
-        foreach (var line in h264Lines)
+        var h264Lines = lines.Select((line, lineIndex) => (line, lineIndex)).Where(entry =>
+            entry.line.StartsWith("a=rtpmap:", StringComparison.OrdinalIgnoreCase)
+            && entry.line.Contains(" H264/90000", StringComparison.OrdinalIgnoreCase));
+        foreach (var (line, rtpmapIndex) in h264Lines)
         {
             var separator = line.IndexOf(' ');
             // Characters from index 9 up to the first space are the payload type, as in
@@ -548,6 +544,13 @@ public sealed class LibDataChannelVideoPeer : IWebRtcSignalingPeer, IWebRtcVideo
                     // The value stops at the next ';', with spaces trimmed.
                     profileLevelId = fmtp[(index + prefix.Length)..].Split(';', StringSplitOptions.TrimEntries)[0];
                 }
+                // The a=mid line of the media section that holds this format is used; with none,
+                // "video" is used.
+                static bool IsMediaLine(string candidate) => candidate.StartsWith("m=", StringComparison.Ordinal);
+                var sectionStart = Array.FindLastIndex(lines, rtpmapIndex, IsMediaLine) + 1;
+                var sectionEnd = Array.FindIndex(lines, rtpmapIndex, IsMediaLine);
+                var mid = lines[sectionStart..(sectionEnd < 0 ? lines.Length : sectionEnd)]
+                    .FirstOrDefault(candidate => candidate.StartsWith("a=mid:", StringComparison.OrdinalIgnoreCase))?[6..] ?? "video";
                 return (payloadType, mid, profileLevelId);
             }
         }

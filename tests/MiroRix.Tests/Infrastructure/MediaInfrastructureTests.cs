@@ -64,6 +64,11 @@ public sealed class MediaInfrastructureTests
             "a=rtpmap:97 VP8/90000\r\n" +
             "a=rtpmap:98 H264/90000\na=fmtp:98 level-asymmetry-allowed=1; profile-level-id=640c1f ;packetization-mode=1\n";
         Assert.Equal(((byte)98, "screen", "640c1f"), LibDataChannelVideoPeer.ParseH264Track(offer));
+        const string audioFirst =
+            "v=0\r\nm=audio 9 UDP/TLS/RTP/SAVPF 111\r\na=mid:0\r\na=rtpmap:111 opus/48000/2\r\n" +
+            "m=video 9 UDP/TLS/RTP/SAVPF 102\r\na=rtpmap:102 H264/90000\r\na=fmtp:102 packetization-mode=1\r\na=mid:1\r\n" +
+            "m=application 9 UDP/DTLS/SCTP webrtc-datachannel\r\na=mid:2\r\n";
+        Assert.Equal(((byte)102, "1", "42e01f"), LibDataChannelVideoPeer.ParseH264Track(audioFirst));
         Assert.Equal(((byte)100, "video", "42e01f"),
             LibDataChannelVideoPeer.ParseH264Track("a=rtpmap:100 H264/90000\na=fmtp:100 packetization-mode=1"));
         Assert.Throws<InvalidOperationException>(() =>
