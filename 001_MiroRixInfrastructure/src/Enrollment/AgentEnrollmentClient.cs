@@ -1,5 +1,7 @@
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using MiroRix.Core.Enrollment;
@@ -165,7 +167,7 @@ public sealed class AgentEnrollmentClient
                 sequence,
                 observed_at = DateTimeOffset.UtcNow,
                 agent_version = agentVersion,
-                os_user_hash = Environment.UserName,
+                os_user_hash = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(Environment.UserName))),
                 uptime_seconds = Environment.TickCount64 / 1000
             })
         };

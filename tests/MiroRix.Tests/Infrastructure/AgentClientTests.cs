@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Headers;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
 using MiroRix.Core.Enrollment;
@@ -81,6 +82,8 @@ public sealed class AgentClientTests
         var result = await new AgentEnrollmentClient(heartbeat.Client).HeartbeatAsync("a", 42, "1.0");
         Assert.Equal((30, "UPGRADE"), (result.NextHeartbeatSeconds, result.VersionWarningCode));
         Assert.Equal(42, (long)JsonNode.Parse(heartbeat.Body!)!["sequence"]!);
+        Assert.Equal(Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(Environment.UserName))),
+            (string?)JsonNode.Parse(heartbeat.Body!)!["os_user_hash"]);
 
         var rotate = new FakeHandler(HttpStatusCode.OK, "{\"data\":{\"credential_id\":\"c-2\",\"credential_secret\":\"s-2\"}}");
         Assert.Equal(new AgentCredentialState("d-1", "c-2", "s-2"), await new AgentEnrollmentClient(rotate.Client).RotateAsync(state, "a"));
