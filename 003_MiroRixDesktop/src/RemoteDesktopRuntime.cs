@@ -485,7 +485,8 @@ internal static class RemoteDesktopRuntime
     private static string[] ParseIce(JsonArray servers) => servers.SelectMany(server =>
         ((server?["urls"] as JsonArray)?.Select(value => value!.GetValue<string>())
         ?? [server!["urls"]!.GetValue<string>()])
-        .Select(url => server!["username"] is null ? url
+        // Credentials go on an entry's turn: and turns: URLs only; stun: and other URLs pass unchanged.
+        .Select(url => server!["username"] is null || url.Split(':')[0].ToLowerInvariant() is not ("turn" or "turns") ? url
             : NativeIceServerUri.AddCredentials(url,
                 server["username"]!.GetValue<string>(), server["credential"]!.GetValue<string>()))).ToArray();
 
