@@ -479,13 +479,13 @@ internal static class RemoteDesktopRuntime
     };
 
     /// <summary>
-    /// "urls" may be an array or a single string. Credentials are added to every URL only when
-    /// "username" is present, and then "credential" must also be present.
+    /// "urls" may be an array or a single string. Credentials are added to the turn: and turns:
+    /// URLs only when "username" is present, and then "credential" must also be present; other
+    /// URLs pass unchanged.
     /// </summary>
     private static string[] ParseIce(JsonArray servers) => servers.SelectMany(server =>
         ((server?["urls"] as JsonArray)?.Select(value => value!.GetValue<string>())
         ?? [server!["urls"]!.GetValue<string>()])
-        // Credentials go on an entry's turn: and turns: URLs only; stun: and other URLs pass unchanged.
         .Select(url => server!["username"] is null || url.Split(':')[0].ToLowerInvariant() is not ("turn" or "turns") ? url
             : NativeIceServerUri.AddCredentials(url,
                 server["username"]!.GetValue<string>(), server["credential"]!.GetValue<string>()))).ToArray();
