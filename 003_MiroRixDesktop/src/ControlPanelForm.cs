@@ -1,9 +1,6 @@
 using System.Drawing;
-using System.Security.Principal;
-using System.Text.Json;
 using System.Windows.Forms;
 using MiroRix.Core.RemoteSessions;
-using MiroRix.Infrastructure.Ipc;
 
 namespace MiroRix.Desktop;
 
@@ -92,18 +89,11 @@ public sealed class ControlPanelForm : Form
     }
 
     /// <summary>
-    /// Asks the service the same way --ipc-probe does: the LocalSystem-owned pipe, a probe request,
-    /// and data.status of the reply.
+    /// Asks the service the same way --ipc-probe does.
     /// </summary>
     private static async Task<string> ProbeServiceAsync()
     {
-        var owner = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
-        await using var pipe = await SessionPipe.ConnectAsync("Taltavel.Session.v1", owner, CancellationToken.None);
-        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
-        await SessionPipe.WriteAsync(pipe, new SessionRpcRequest("probe", null, null), timeout.Token);
-        var reply = await SessionPipe.ReadAsync<SessionRpcReply>(pipe, timeout.Token);
-        if (reply.Status != 200) return $"Layanan agen menjawab dengan status {reply.Status}.";
-        var status = JsonDocument.Parse(reply.Json).RootElement.GetProperty("data").GetProperty("status").GetString();
-        return $"Layanan agen: {status}";
+        var (replyStatus, status) = await RemoteDesktopRuntime.ProbeAsync();
+        return replyStatus != 200 ? $"Layanan agen menjawab dengan status {replyStatus}." : $"Layanan agen: {status}";
     }
 }

@@ -1,9 +1,7 @@
 using System.Diagnostics;
-using System.IO.Pipes;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using MiroRix.Core.Media;
-using MiroRix.Infrastructure.Ipc;
 using MiroRix.Infrastructure.Media;
 
 namespace MiroRix.Desktop;
@@ -170,24 +168,11 @@ internal static class Program
         }
         if (args.Length == 1 && string.Equals(args[0], "--ipc-probe", StringComparison.Ordinal))
         {
-            // The pipe server is expected to be owned by LocalSystem. The connection is made
-            // against that SID.
-            var authority = new System.Security.Principal.SecurityIdentifier(
-                System.Security.Principal.WellKnownSidType.LocalSystemSid, null);
-            NamedPipeClientStream pipe = await SessionPipe.ConnectAsync("Taltavel.Session.v1", authority, CancellationToken.None);
-            await using (pipe)
-            {
-                using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
-                await SessionPipe.WriteAsync(pipe, new SessionRpcRequest("probe", null, null), timeout.Token);
-                SessionRpcReply reply = await SessionPipe.ReadAsync<SessionRpcReply>(pipe, timeout.Token);
-                if (reply.Status != 200)
-                    return 2;
-                // Assumes a success reply carries data.status. If that property is missing,
-                // GetProperty throws instead of returning 2.
-                string? status = JsonDocument.Parse(reply.Json).RootElement.GetProperty("data").GetProperty("status").GetString();
-                Console.WriteLine("IPC service: " + status);
-                return status == "ready" ? 0 : 2;
-            }
+            var (replyStatus, status) = await RemoteDesktopRuntime.ProbeAsync();
+            if (replyStatus != 200)
+                return 2;
+            Console.WriteLine("IPC service: " + status);
+            return status == "ready" ? 0 : 2;
         }
         if (args.Length == 2 && string.Equals(args[0], "--mock-session", StringComparison.Ordinal))
         {

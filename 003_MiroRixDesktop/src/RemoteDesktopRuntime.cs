@@ -28,6 +28,10 @@ internal static class RemoteDesktopRuntime
     private static readonly TimeSpan SessionPollInterval = TimeSpan.FromMilliseconds(1100);
     private const string PipeName = "Taltavel.Session.v1";
     /// <summary>
+    /// The pipe server is expected to be owned by LocalSystem; connections are made against that SID.
+    /// </summary>
+    private static readonly SecurityIdentifier ServiceOwner = new(WellKnownSidType.LocalSystemSid, null);
+    /// <summary>
     /// How long a disconnected or failed peer may try to recover before the session ends.
     /// </summary>
     private static readonly TimeSpan PeerGrace = TimeSpan.FromSeconds(10);
@@ -230,8 +234,7 @@ internal static class RemoteDesktopRuntime
     /// </summary>
     public static async Task RunAsync(bool development, CancellationToken token)
     {
-        var owner = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
-        await using var pipe = await SessionPipe.ConnectAsync(PipeName, owner, token);
+        await using var pipe = await SessionPipe.ConnectAsync(PipeName, ServiceOwner, token);
         while (true)
         {
             var pending = await Call(pipe, new SessionRpcRequest("sessions.pending", null, null), token);
@@ -242,6 +245,20 @@ internal static class RemoteDesktopRuntime
             }
             await Task.Delay(SessionPollInterval, token);
         }
+    }
+
+    /// <summary>
+    /// One probe request on its own connection. The service's status is read from data.status of
+    /// a 200 reply; a success reply without that property throws rather than giving null.
+    /// </summary>
+    public static async Task<(int ReplyStatus, string? ServiceStatus)> ProbeAsync()
+    {
+        await using var pipe = await SessionPipe.ConnectAsync(PipeName, ServiceOwner, CancellationToken.None);
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+        await SessionPipe.WriteAsync(pipe, new SessionRpcRequest("probe", null, null), timeout.Token);
+        var reply = await SessionPipe.ReadAsync<SessionRpcReply>(pipe, timeout.Token);
+        return reply.Status != 200 ? (reply.Status, null)
+            : (reply.Status, JsonDocument.Parse(reply.Json).RootElement.GetProperty("data").GetProperty("status").GetString());
     }
 
     private static async Task HandleSessionAsync(NamedPipeClientStream pipe, PendingRemoteSession session,
