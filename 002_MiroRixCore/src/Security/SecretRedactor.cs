@@ -17,7 +17,7 @@ public static partial class SecretRedactor
     [GeneratedRegex("taltavel_enroll_[A-Za-z0-9_-]+", RegexOptions.CultureInvariant)]
     private static partial Regex EnrollmentTokenRegex();
 
-    [GeneratedRegex("(?i)(authorization\\s*[:=]\\s*(?:bearer\\s+)?)[^\\s,;]+", RegexOptions.CultureInvariant)]
+    [GeneratedRegex("(?i)(authorization\\s*[:=]\\s*(?:(?:bearer|basic|digest|negotiate|ntlm)\\s+)?)[^\\s,;]+", RegexOptions.CultureInvariant)]
     private static partial Regex AuthorizationRegex();
 
     [GeneratedRegex("(?i)(\\\"(?:token|secret|password|credential)\\\"\\s*:\\s*\\\")[^\\\"]+(\\\")", RegexOptions.CultureInvariant)]

@@ -126,6 +126,7 @@ public sealed class CoreRulesTests
         var text = SecretRedactor.Redact(
             "token taltavel_enroll_Ab-9_x Authorization: Bearer abc.def, {\"secret\":\"s3\",\"name\":\"pc\"}");
         Assert.Equal("token [REDACTED] Authorization: Bearer [REDACTED], {\"secret\":\"[REDACTED]\",\"name\":\"pc\"}", text);
+        Assert.Equal("Authorization: Basic [REDACTED]", SecretRedactor.Redact("Authorization: Basic dXNlcjpwYXNz"));
         Assert.Equal(string.Empty, SecretRedactor.Redact(null));
     }
 }
