@@ -76,13 +76,16 @@ public sealed class ViewOnlyMediaPipeline
                 signalingPeer.KeyFrameRequested -= _keyFrameHandler;
             }
             // Close uses CancellationToken.None so that shutdown still runs after the caller's
-            // token has been cancelled.
-            await _peer.CloseAsync(CancellationToken.None);
-            // Disposal runs in the order peer, encoder, source, which is the reverse of the data
-            // flow.
-            await _peer.DisposeAsync();
-            await _encoder.DisposeAsync();
-            await _source.DisposeAsync();
+            // token has been cancelled; a failed close still disposes everything below.
+            try { await _peer.CloseAsync(CancellationToken.None); }
+            finally
+            {
+                // Disposal runs in the order peer, encoder, source, which is the reverse of the
+                // data flow.
+                await _peer.DisposeAsync();
+                await _encoder.DisposeAsync();
+                await _source.DisposeAsync();
+            }
         }
 
         // The final network sample is taken only after everything is disposed, and it is skipped
