@@ -1,4 +1,5 @@
 using System.Buffers;
+using System.Buffers.Binary;
 using System.Runtime.InteropServices;
 using MiroRix.Core.Media;
 
@@ -114,13 +115,15 @@ public sealed class MediaFoundationH264Encoder : IKeyFrameControllableEncoder, I
 
     /// <summary>
     /// Returns Annex B input unchanged; otherwise treats the data as 4-byte big-endian
-    /// length-prefixed NAL units and rewrites each prefix as a 00 00 00 01 start code.
+    /// length-prefixed NAL units and rewrites each prefix as a 00 00 00 01 start code. A first
+    /// length of 256 to 511 bytes also begins with 00 00 01, so a start code counts only when the
+    /// data does not read as a whole run of length prefixes.
     /// </summary>
     public static byte[] NormalizeAnnexB(ReadOnlySpan<byte> encoded)
     {
         if (encoded.Length == 0) return Array.Empty<byte>();
-        if (encoded.StartsWith(new byte[] { 0, 0, 1 }) ||
-            encoded.StartsWith(new byte[] { 0, 0, 0, 1 }))
+        if ((encoded.StartsWith(new byte[] { 0, 0, 1 }) ||
+             encoded.StartsWith(new byte[] { 0, 0, 0, 1 })) && !IsLengthPrefixed(encoded))
             return encoded.ToArray();
         using var output = new MemoryStream(encoded.Length + 32);
         var offset = 0;
@@ -140,6 +143,18 @@ public sealed class MediaFoundationH264Encoder : IKeyFrameControllableEncoder, I
         if (offset != encoded.Length)
             throw new InvalidDataException("Trailing bytes in H.264 AVCC payload.");
         return output.ToArray();
+    }
+
+    private static bool IsLengthPrefixed(ReadOnlySpan<byte> encoded)
+    {
+        var offset = 0;
+        while (offset + 4 <= encoded.Length)
+        {
+            var length = BinaryPrimitives.ReadInt32BigEndian(encoded[offset..]);
+            if (length <= 0 || length > encoded.Length - offset - 4) return false;
+            offset += 4 + length;
+        }
+        return offset == encoded.Length;
     }
 
     public ValueTask DisposeAsync()

@@ -49,6 +49,9 @@ public sealed class MediaInfrastructureTests
         Assert.Equal(new byte[] { 0, 0, 0, 1, 0x65, 0x88, 0, 0, 0, 1, 0x41 },
             MediaFoundationH264Encoder.NormalizeAnnexB([0, 0, 0, 2, 0x65, 0x88, 0, 0, 0, 1, 0x41]));
         Assert.Equal(new byte[] { 0, 0, 1, 0x65 }, MediaFoundationH264Encoder.NormalizeAnnexB([0, 0, 1, 0x65]));
+        // A 300-byte NAL's length prefix is 00 00 01 2C, which starts like a three-byte start code.
+        var slice = Enumerable.Repeat((byte)0x41, 300).ToArray();
+        Assert.Equal((byte[])[0, 0, 0, 1, .. slice], MediaFoundationH264Encoder.NormalizeAnnexB([0, 0, 1, 0x2C, .. slice]));
         Assert.Empty(MediaFoundationH264Encoder.NormalizeAnnexB([]));
         Assert.Throws<InvalidDataException>(() => MediaFoundationH264Encoder.NormalizeAnnexB([0, 0, 0, 5, 0x65]));
         Assert.Throws<InvalidDataException>(() => MediaFoundationH264Encoder.NormalizeAnnexB([0, 0, 0, 2, 0x65, 0x88, 7]));
