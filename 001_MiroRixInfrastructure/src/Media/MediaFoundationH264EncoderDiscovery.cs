@@ -29,7 +29,7 @@ public static class MediaFoundationH264EncoderDiscovery
     private static extern int MFShutdown();
 
     [DllImport("mfplat.dll", ExactSpelling = true)]
-    private static extern int MFTEnumEx(in Guid category, uint flags,
+    private static extern int MFTEnumEx(Guid category, uint flags,
         in MftRegisterTypeInfo inputType, in MftRegisterTypeInfo outputType,
         out nint activates, out uint count);
 
