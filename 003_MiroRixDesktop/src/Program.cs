@@ -17,6 +17,10 @@ internal static class Program
     [STAThread]
     public static async Task<int> Main(string[] args)
     {
+        // The attribute is not honoured on an async entry point, so the thread is made STA here;
+        // the forms and OLE need it, and it holds until the first await as the attribute would.
+        Thread.CurrentThread.SetApartmentState(ApartmentState.Unknown);
+        Thread.CurrentThread.SetApartmentState(ApartmentState.STA);
         if (args.Length == 0)
         {
             ApplicationConfiguration.Initialize();
