@@ -32,13 +32,14 @@ public sealed class EndpointIndicator : IDisposable
         try
         {
             // Blocks the constructor for up to 10 seconds until the UI thread publishes its form.
-            // A timeout or startup failure is rethrown here after the session is stopped, so no
-            // connection runs without the indicator.
+            // A timeout or startup failure is rethrown here after the indicator is disposed, which
+            // stops the session and makes a form that shows up late close itself, so no
+            // connection runs without the indicator and no stale indicator stays.
             _ready.Task.WaitAsync(TimeSpan.FromSeconds(10)).GetAwaiter().GetResult();
         }
         catch
         {
-            Stop();
+            Dispose();
             throw;
         }
     }
