@@ -5,7 +5,6 @@ using MiroRix.Core.Media;
 using MiroRix.Infrastructure.Ipc;
 using MiroRix.Infrastructure.Media;
 using System.Runtime.InteropServices;
-using System.Threading;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Collections.Concurrent;

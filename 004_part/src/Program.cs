@@ -1,5 +1,4 @@
 using MiroRix.Infrastructure.Enrollment;
-using System.Security.Cryptography;
 
 return await RunAsync(args);
 

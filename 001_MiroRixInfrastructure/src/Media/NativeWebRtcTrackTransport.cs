@@ -1,10 +1,4 @@
-using System.Collections.Concurrent;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Text.Json;
 
 namespace MiroRix.Infrastructure.Media;
 

@@ -1,9 +1,3 @@
-using System.Collections.Concurrent;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Runtime.ExceptionServices;
-using System.Security.Cryptography;
-using System.Text.Json;
 using Concentus;
 using Concentus.Enums;
 using NAudio.Wave;

@@ -1,12 +1,3 @@
-using System.Runtime.InteropServices.Marshalling;
-using WindowsRT = WinRT;
-using WinRT.Interop;
-using Windows.Foundation.Metadata;
-using Windows.Graphics;
-using Windows.Graphics.Capture;
-using Windows.Graphics.DirectX;
-using Windows.Graphics.DirectX.Direct3D11;
-
 namespace MiroRix.Infrastructure.Media;
 
 /// <summary>

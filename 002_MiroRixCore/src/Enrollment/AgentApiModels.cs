@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace MiroRix.Core.Enrollment;
 
 public sealed record PairingOffer(

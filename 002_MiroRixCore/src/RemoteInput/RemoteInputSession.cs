@@ -1,5 +1,3 @@
-using System.Collections.Concurrent;
-
 namespace MiroRix.Core.RemoteInput;
 
 public sealed record RemoteInputResult(bool Accepted, string Code)

@@ -1,7 +1,3 @@
-using System.Buffers.Binary;
-using MiroRix.Core.Ipc;
-using MiroRix.Core.Media;
-
 namespace MiroRix.Core.RemoteSessions;
 
 /// <summary>

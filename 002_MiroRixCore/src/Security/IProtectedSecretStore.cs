@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-
 namespace MiroRix.Core.Security;
 
 public interface IProtectedSecretStore
