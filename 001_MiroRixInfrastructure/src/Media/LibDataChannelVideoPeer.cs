@@ -5,7 +5,7 @@ using MiroRix.Core.RemoteInput;
 
 namespace MiroRix.Infrastructure.Media;
 
-public sealed class LibDataChannelVideoPeer : IWebRtcSignalingPeer, IWebRtcVideoPeer, IAsyncDisposable
+public sealed class LibDataChannelVideoPeer : IWebRtcSignalingPeer
 {
     private static readonly string[] SdpLineSeparators = ["\r\n", "\n"];
     private readonly GCHandle _selfHandle;
@@ -86,10 +86,9 @@ public sealed class LibDataChannelVideoPeer : IWebRtcSignalingPeer, IWebRtcVideo
         // StartAsync or SetRemoteDescriptionAsync calls rtcSetLocalDescription.
         _peerId = Native.CreatePeer(iceServers ?? [], relayOnly);
         Ensure(_peerId, "create peer");
-        var self = GCHandle.ToIntPtr(_selfHandle);
         // The user pointer is set before any callback is registered, so no callback can run with a
         // missing pointer.
-        Native.rtcSetUserPointer(_peerId, self);
+        Native.rtcSetUserPointer(_peerId, GCHandle.ToIntPtr(_selfHandle));
         Ensure(Native.rtcSetLocalDescriptionCallback(_peerId, _descriptionCallback), "description callback");
         Ensure(Native.rtcSetLocalCandidateCallback(_peerId, _candidateCallback), "candidate callback");
         Ensure(Native.rtcSetStateChangeCallback(_peerId, _stateCallback), "state callback");
@@ -401,12 +400,12 @@ public sealed class LibDataChannelVideoPeer : IWebRtcSignalingPeer, IWebRtcVideo
             Ensure(Native.rtcSetClosedCallback(track, FromPointer(pointer)._closedCallback), "remote track close callback");
         });
 
-    private void OnTrackOpen(int _, nint pointer) => SafeInvoke(() =>
+    private void OnTrackOpen(int id, nint pointer) => SafeInvoke(() =>
     {
         var peer = FromPointer(pointer);
-        // The discard parameter holds the id of the track or channel; the input channel, audio and
-        // camera are checked first so that only other ids change _trackOpen and State.
-        if (_ == peer._inputChannelId)
+        // The id is that of the track or channel; the input channel, audio and camera are checked
+        // first so that only other ids change _trackOpen and State.
+        if (id == peer._inputChannelId)
         {
             if (peer._peerConnected)
             {
@@ -415,20 +414,20 @@ public sealed class LibDataChannelVideoPeer : IWebRtcSignalingPeer, IWebRtcVideo
             return;
         }
         // Audio and camera opening or closing leaves the reported state alone.
-        if (_ == peer._audioTrackId || _ == peer._cameraTrackId) return;
+        if (id == peer._audioTrackId || id == peer._cameraTrackId) return;
         peer._trackOpen = true;
         if (peer._peerConnected) peer.State = "CONNECTED";
     });
 
-    private void OnTrackClosed(int _, nint pointer) => SafeInvoke(() =>
+    private void OnTrackClosed(int id, nint pointer) => SafeInvoke(() =>
     {
         var peer = FromPointer(pointer);
-        if (_ == peer._inputChannelId)
+        if (id == peer._inputChannelId)
         {
             peer._inputSession?.Suspend();
             return;
         }
-        if (_ == peer._audioTrackId || _ == peer._cameraTrackId) return;
+        if (id == peer._audioTrackId || id == peer._cameraTrackId) return;
         peer._trackOpen = false;
         peer.State = "CLOSED";
     });
@@ -449,7 +448,7 @@ public sealed class LibDataChannelVideoPeer : IWebRtcSignalingPeer, IWebRtcVideo
         var count = size < 0 ? -size - 1 : size;
         // Empty messages and anything over 4096 bytes are dropped before any copy, so the input
         // session never sees them.
-        if (count is <= 0 or > 4096)
+        if (count is <= 0 or > RemoteInputProtocol.MaximumMessageBytes)
         {
             return;
         }
@@ -582,8 +581,7 @@ public sealed class LibDataChannelVideoPeer : IWebRtcSignalingPeer, IWebRtcVideo
             $"video 9 UDP/TLS/RTP/SAVPF {payloadType}\r\na=mid:{mid}\r\na=sendonly\r\na=rtpmap:{payloadType} H264/90000\r\na=rtcp-fb:{payloadType} nack\r\na=rtcp-fb:{payloadType} nack pli\r\na=fmtp:{payloadType} profile-level-id={profileLevelId};packetization-mode=1;level-asymmetry-allowed=1\r\n";
         _trackId = Native.rtcAddTrack(_peerId, media);
         Ensure(_trackId, "add H264 track");
-        IntPtr self = GCHandle.ToIntPtr(_selfHandle);
-        Native.rtcSetUserPointer(_trackId, self);
+        Native.rtcSetUserPointer(_trackId, GCHandle.ToIntPtr(_selfHandle));
         Ensure(Native.rtcSetOpenCallback(_trackId, _openCallback), "track open callback");
         Ensure(Native.rtcSetClosedCallback(_trackId, _closedCallback), "track close callback");
         // The CNAME memory is passed to native code as a raw pointer and freed only in
@@ -603,8 +601,7 @@ public sealed class LibDataChannelVideoPeer : IWebRtcSignalingPeer, IWebRtcVideo
         var media = $"audio 9 UDP/TLS/RTP/SAVPF {payloadType}\r\na=mid:{mid}\r\na=sendonly\r\na=rtpmap:{payloadType} opus/48000/2\r\na=fmtp:{payloadType} minptime=10;useinbandfec=1\r\n";
         _audioTrackId = Native.rtcAddTrack(_peerId, media);
         Ensure(_audioTrackId, "add Opus track");
-        var self = GCHandle.ToIntPtr(_selfHandle);
-        Native.rtcSetUserPointer(_audioTrackId, self);
+        Native.rtcSetUserPointer(_audioTrackId, GCHandle.ToIntPtr(_selfHandle));
         Ensure(Native.rtcSetOpenCallback(_audioTrackId, _openCallback), "audio track open callback");
         Ensure(Native.rtcSetClosedCallback(_audioTrackId, _closedCallback), "audio track close callback");
         _audioCname = Marshal.StringToCoTaskMemUTF8("taltavel-agent-audio");
@@ -618,7 +615,7 @@ public sealed class LibDataChannelVideoPeer : IWebRtcSignalingPeer, IWebRtcVideo
     {
         var media = $"video 9 UDP/TLS/RTP/SAVPF {payloadType}\r\na=mid:{mid}\r\na=sendonly\r\na=rtpmap:{payloadType} H264/90000\r\na=rtcp-fb:{payloadType} nack\r\na=rtcp-fb:{payloadType} nack pli\r\na=fmtp:{payloadType} profile-level-id={profileLevelId};packetization-mode=1;level-asymmetry-allowed=1\r\n";
         _cameraTrackId = Native.rtcAddTrack(_peerId, media); Ensure(_cameraTrackId, "add camera H264 track");
-        var self = GCHandle.ToIntPtr(_selfHandle); Native.rtcSetUserPointer(_cameraTrackId, self);
+        Native.rtcSetUserPointer(_cameraTrackId, GCHandle.ToIntPtr(_selfHandle));
         Ensure(Native.rtcSetOpenCallback(_cameraTrackId, _openCallback), "camera track open callback"); Ensure(Native.rtcSetClosedCallback(_cameraTrackId, _closedCallback), "camera track close callback");
         _cameraCname = Marshal.StringToCoTaskMemUTF8("taltavel-agent-camera"); var init = Native.Packetizer.Create(_cameraCname, payloadType);
         Ensure(Native.rtcSetH264Packetizer(_cameraTrackId, ref init), "camera H264 packetizer"); Ensure(Native.rtcChainRtcpSrReporter(_cameraTrackId), "camera RTCP sender reporter");
@@ -807,19 +804,19 @@ public sealed class LibDataChannelVideoPeer : IWebRtcSignalingPeer, IWebRtcVideo
             // rtcCreatePeerConnection returns; both are freed in the finally block.
             var serverPointers = servers.Select(Marshal.StringToCoTaskMemUTF8).ToArray();
             // With no servers a null array and a count of zero are passed.
-            var servers32 = serverPointers.Length == 0
+            var serverArray = serverPointers.Length == 0
                 ? nint.Zero
                 : Marshal.AllocCoTaskMem(IntPtr.Size * serverPointers.Length);
             try
             {
                 for (var index = 0; index < serverPointers.Length; index++)
                 {
-                    Marshal.WriteIntPtr(servers32, index * IntPtr.Size, serverPointers[index]);
+                    Marshal.WriteIntPtr(serverArray, index * IntPtr.Size, serverPointers[index]);
                 }
 
                 var config = new Configuration
                 {
-                    IceServers = servers32,
+                    IceServers = serverArray,
                     IceServersCount = serverPointers.Length,
                     TransportPolicy = relayOnly ? 1 : 0,
                     EnableIceTcp = true,
@@ -829,7 +826,7 @@ public sealed class LibDataChannelVideoPeer : IWebRtcSignalingPeer, IWebRtcVideo
             }
             finally
             {
-                if (servers32 != nint.Zero) Marshal.FreeCoTaskMem(servers32);
+                if (serverArray != nint.Zero) Marshal.FreeCoTaskMem(serverArray);
                 foreach (var pointer in serverPointers) Marshal.FreeCoTaskMem(pointer);
             }
         }
