@@ -105,7 +105,7 @@ internal static class RemoteDesktopRuntime
                 sampledFrames = totalFrames;
                 sampledBytes = totalBytes;
                 var sceneActivity = (SceneActivity)Volatile.Read(ref this.sceneActivity);
-                return new((long)totalFrames, totalBytes, Volatile.Read(ref width),
+                return new(totalFrames, totalBytes, Volatile.Read(ref width),
                     Volatile.Read(ref height), Volatile.Read(ref captureLatencyMs),
                     Volatile.Read(ref encodeLatencyMs), Volatile.Read(ref sendLatencyMs),
                     fps, kbps, Interlocked.Read(ref staleFrames), Interlocked.Read(ref reconnectCount),

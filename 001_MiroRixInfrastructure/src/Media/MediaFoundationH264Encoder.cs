@@ -7,7 +7,7 @@ namespace MiroRix.Infrastructure.Media;
 /// <summary>
 /// Windows H.264 encoder backed by a native Media Foundation module.
 /// </summary>
-public sealed class MediaFoundationH264Encoder : IKeyFrameControllableEncoder, IVideoEncoder, IAsyncDisposable
+public sealed class MediaFoundationH264Encoder : IKeyFrameControllableEncoder
 {
     /// <summary>
     /// Frames whose capture time is this far past the last emitted key frame force a new one, so a
@@ -53,15 +53,14 @@ public sealed class MediaFoundationH264Encoder : IKeyFrameControllableEncoder, I
         // 2,073,600 bytes.
         var buffer = new byte[Math.Max(1024 * 1024, _width * _height)];
         // Contract timestamps use 100ns ticks.
-        var timestamp = checked((long)frame.Sequence * (10_000_000L / _fps));
+        var timestamp = checked(frame.Sequence * (TimeSpan.TicksPerSecond / _fps));
         // The exchange clears a pending request even when another condition already forces the key
         // frame, so one request yields exactly one forced frame.
         var keyFrame = Interlocked.Exchange(ref _keyFrameRequested, 0) != 0
             || _lastKeyFrameAt is null
             || frame.CapturedAt - _lastKeyFrameAt.Value >= KeyFrameInterval;
-        var inputPixels = nv12.Pixels.ToArray();
         var result = _native.Encode(_encoder,
-            inputPixels,
+            nv12.Pixels.ToArray(),
             timestamp,
             keyFrame,
             buffer,

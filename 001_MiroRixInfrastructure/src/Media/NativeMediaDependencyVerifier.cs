@@ -32,12 +32,11 @@ public sealed class NativeMediaDependencyVerifier
         }
 
         using var stream = File.OpenRead(dependency.BinaryPath);
-        var actualBytes = SHA256.HashData(stream);
-        var actualSha256 = Convert.ToHexString(actualBytes);
+        var actual = SHA256.HashData(stream);
         // Either letter case is accepted because both sides are compared as decoded bytes.
         var expected = Convert.FromHexString(dependency.Sha256).AsSpan();
         // Comparison time does not depend on where the hashes first differ.
-        if (!CryptographicOperations.FixedTimeEquals(Convert.FromHexString(actualSha256), expected))
+        if (!CryptographicOperations.FixedTimeEquals(actual, expected))
         {
             return new(false, "NATIVE_WEBRTC_CHECKSUM_MISMATCH");
         }
