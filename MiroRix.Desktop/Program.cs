@@ -32,8 +32,8 @@ internal static class Program
             Application.Run(new ControlPanelForm(true));
             return 0;
         }
-        // The pattern binds as (args[0] is "--connect") or "--connect-development", so both
-        // spellings are matched against args[0] only after the length check.
+        // The or belongs to the pattern, as in args[0] is ("--connect" or "--connect-development"),
+        // so both spellings are matched against args[0] only after the length check.
         if (args.Length == 1 && args[0] is "--connect" or "--connect-development")
         {
             bool development = args[0] == "--connect-development";
